@@ -7,10 +7,6 @@ using System.Net;
 using System.Text;
 using System.Windows.Forms;
 
-using DevExpress.XtraEditors;
-using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Views.Base;
-
 using TalvoNix.CostItemServices;
 using TalvoNix.CostItemServices.GUI;
 using TalvoNix.JobServices;
@@ -187,9 +183,11 @@ namespace TalvoNix.Model.Client.Plugin
             {
                 return;
             }
+            bool clearPrevious = true;
             foreach (CostItem ci in selectedRows.OfType<CostItem>())
             {
-                SelectCostItemInModel(ci, true);
+                SelectCostItemInModel(ci, clearPrevious);
+                clearPrevious = false;
             }
         }
 
