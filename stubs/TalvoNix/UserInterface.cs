@@ -61,7 +61,7 @@ namespace TalvoNix.UserInterface
 
         public void SetCheckStatus(string actionId, bool isChecked)
         {
-            foreach (ToolStripButton item in Buttons(actionId))
+            foreach (ToolStripButton item in ToolStrip.Items.OfType<ToolStripButton>().Where(button => (string)button.Tag == actionId))
             {
                 item.Checked = isChecked;
             }
@@ -81,11 +81,6 @@ namespace TalvoNix.UserInterface
             ActionRepository.Instance.GetAction(mConsumerType, actionId).Execute(mGetEventArgs());
             UpdateActionAvailability();
             ToolStrip.FindForm()?.Refresh();
-        }
-
-        private IEnumerable<ToolStripButton> Buttons(string actionId)
-        {
-            return ToolStrip.Items.OfType<ToolStripButton>().Where(item => (string)item.Tag == actionId);
         }
     }
 
