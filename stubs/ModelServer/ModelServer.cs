@@ -50,7 +50,7 @@ namespace ModelStandIn
             mListener.Close();
         }
 
-        public string Handle(string request)
+        private string Handle(string request)
         {
             string[] lines = request.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
             var fields = new Dictionary<string, string>();

@@ -91,7 +91,6 @@ namespace TalvoNix.UserInterface
 
     public enum IconSize
     {
-        Small,
         Large
     }
 
