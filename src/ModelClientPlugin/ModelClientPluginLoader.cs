@@ -661,7 +661,7 @@ namespace TalvoNix.Model.Client.Plugin
                         if (ci != null)
                         {
                             // Analog to CostItemFactory.LoadModelQuantitiesFromMS2 we can use the dataColumnEvent mechanism to load up the parameter. We are the inputSource so we can disregard the input source as null.
-                            Quantity newTakeoffQuantity = new Quantity(ci, Convert.ToDouble(miniCI[2]));
+                            Quantity newTakeoffQuantity = new Quantity(ci, Convert.ToDouble(miniCI[2], System.Globalization.CultureInfo.InvariantCulture));
 
                             // We actually need to use ProcessDataColumnEvent or things like dependencies will not work correctly
                             CostItemFactory.GetFactory().ProcessDataColumnEvent(ci, "TakeOffQuantity", newTakeoffQuantity, InputSource.User, out bool b);

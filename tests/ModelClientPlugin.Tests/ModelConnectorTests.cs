@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -21,6 +22,7 @@ namespace ModelClientPlugin.Tests
     public class ModelConnectorTests : IDisposable
     {
         private readonly TextWriter mStandardError = Console.Error;
+        private readonly CultureInfo mCulture = CultureInfo.CurrentCulture;
         private readonly StringWriter mLog = new StringWriter();
         private readonly CostItemRegisterDialog mDialog = new CostItemRegisterDialog(ModelClientExample.Program.CreateSampleJob());
 
@@ -41,6 +43,7 @@ namespace ModelClientPlugin.Tests
         {
             mDialog.Dispose();
             Console.SetError(mStandardError);
+            CultureInfo.CurrentCulture = mCulture;
         }
 
         [Fact]
@@ -134,9 +137,12 @@ namespace ModelClientPlugin.Tests
             }
         }
 
-        [Fact]
-        public void SyncModelQuantities_ListsTheJobsItemsAndCopiesTheTickedOnes()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")] // the Model's quantities have a decimal point whatever the culture
+        public void SyncModelQuantities_ListsTheJobsItemsAndCopiesTheTickedOnes(string cultureName)
         {
+            CultureInfo.CurrentCulture = new CultureInfo(cultureName);
             using (StartModel())
             {
                 Select("1");
