@@ -73,27 +73,27 @@ namespace TalvoNix.Model.Client.Plugin
                 PluginUIContent.ActionCaptionModelConnector,
                 "ModelIcon.svg");
 
-            Action tactEnableHighlightOnModel = ActionRepository.Instance.Add(cifacType,
+            Action tactToggleSelectInModel = ActionRepository.Instance.Add(cifacType,
                 ModelClientPluginLoader.ActionID.ToggleSelectInModel,
                 cat,
                 InterfaceFlags.MenuItem | InterfaceFlags.Ribbon,
                 InterfacePriority.Normal,
                 PluginUIContent.ActionCaptionToggleSelectInModel);
-            tactEnableHighlightOnModel.ToolBarIndex = -99f;
-            tactEnableHighlightOnModel.ExecuteHandler += HandleToggleSelectInModel;
-            tactEnableHighlightOnModel.CustomIsEnabledHandler += ((object o, ActionSettingEventArgs e) =>
+            tactToggleSelectInModel.ToolBarIndex = -99f;
+            tactToggleSelectInModel.ExecuteHandler += HandleToggleSelectInModel;
+            tactToggleSelectInModel.CustomIsEnabledHandler += ((object o, ActionSettingEventArgs e) =>
             {
                 (e.ActionEventArgs.ParentForm as HDBaseForm).ActionManager.SetCheckStatus(e.Action.Identifier, mIsSelectInModelEnabled);
             });
 
-            Action tactSelectSiblingsOnModel = ActionRepository.Instance.Add(cifacType,
+            Action tactToggleSelectInModelFrameSelected = ActionRepository.Instance.Add(cifacType,
                 ModelClientPluginLoader.ActionID.ToggleSelectInModelFrameSelected,
                 cat,
                 InterfaceFlags.MenuItem | InterfaceFlags.Ribbon,
                 InterfacePriority.Normal,
                 PluginUIContent.ActionCaptionToggleSelectInModelFrameSelected);
-            tactSelectSiblingsOnModel.ExecuteHandler += HandleToggleSelectInModelFrameSelected;
-            tactSelectSiblingsOnModel.CustomIsEnabledHandler += ((object o, ActionSettingEventArgs e) =>
+            tactToggleSelectInModelFrameSelected.ExecuteHandler += HandleToggleSelectInModelFrameSelected;
+            tactToggleSelectInModelFrameSelected.CustomIsEnabledHandler += ((object o, ActionSettingEventArgs e) =>
             {
                 (e.ActionEventArgs.ParentForm as HDBaseForm).ActionManager.SetCheckStatus(e.Action.Identifier, mIsSelectInModelFrameSelected);
             });
