@@ -565,8 +565,8 @@ namespace TalvoNix.Model.Client.Plugin
 
         private void HandleIsPopulateModelCbsEnabled(object sender, ActionSettingEventArgs e)
         {
-            var phcEventArgs = (BusinessObjectActionEventArgs)e.ActionEventArgs;
-            e.Setting = !phcEventArgs.IsEmptySelection;
+            var cbsArgs = (BusinessObjectActionEventArgs)e.ActionEventArgs;
+            e.Setting = !cbsArgs.IsEmptySelection;
         }
 
         private void HandleToggleSelectInModel(object sender, ActionEventArgs e)
