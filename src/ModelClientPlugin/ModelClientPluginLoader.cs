@@ -607,7 +607,7 @@ namespace TalvoNix.Model.Client.Plugin
 
             // Do parsing to put results in a dictionary
 
-            Dictionary<Guid, string[]> CbsToCostItemIdMap = new Dictionary<Guid, string[]>();
+            Dictionary<Guid, string[]> costItemValues = new Dictionary<Guid, string[]>();
 
             string CBS_QUALIFIER = "CBS=";
             string QTY_QUALIFIER = "QTY=";
@@ -635,7 +635,7 @@ namespace TalvoNix.Model.Client.Plugin
                     CostItem ci = CostItemFactory.GetFactory().GetCostItem(boae.Job, parseGuidRes);
                     if (ci != null)
                     {
-                        CbsToCostItemIdMap.Add(parseGuidRes, new[] { ci.WbsCode, ci.Description, strQTY, ci.TakeOffQuantity.ToString(), strUnits });
+                        costItemValues.Add(parseGuidRes, new[] { ci.WbsCode, ci.Description, strQTY, ci.TakeOffQuantity.ToString(), strUnits });
                     }
                     else
                     {
@@ -646,12 +646,12 @@ namespace TalvoNix.Model.Client.Plugin
 
             // Show the result in a GUI
             var form = new SyncModelQuantitiesForm();
-            form.Prep(CbsToCostItemIdMap);
+            form.Prep(costItemValues);
 
             if (form.ShowDialog(GetForm(boae)) == DialogResult.OK)
             {
                 // Copy checked values to CostItem
-                foreach (var entry in CbsToCostItemIdMap.OrderBy((KeyValuePair<Guid, string[]> entry) => { return HiddenSortHelper.GetSortableCode(entry.Value[0]); }))
+                foreach (var entry in costItemValues.OrderBy((KeyValuePair<Guid, string[]> entry) => { return HiddenSortHelper.GetSortableCode(entry.Value[0]); }))
                 {
                     Guid costItemId = entry.Key;
                     var miniCI = entry.Value;
