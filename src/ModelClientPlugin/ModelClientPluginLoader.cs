@@ -382,7 +382,7 @@ namespace TalvoNix.Model.Client.Plugin
                 try
                 {
                     string resStr;
-                    using (var res = (HttpWebResponse)PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
+                    using (var res = PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
                     {
                         resStr = new StreamReader(res.GetResponseStream()).ReadToEnd();
                         res.Close();
@@ -431,7 +431,7 @@ namespace TalvoNix.Model.Client.Plugin
             try
             {
                 string resStr;
-                using (var res = (HttpWebResponse)PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
+                using (var res = PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
                 {
                     resStr = new StreamReader(res.GetResponseStream()).ReadToEnd();
                     res.Close();
@@ -502,7 +502,7 @@ namespace TalvoNix.Model.Client.Plugin
                 try
                 {
                     string resStr;
-                    using (var res = (HttpWebResponse)PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
+                    using (var res = PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
                     {
                         resStr = new StreamReader(res.GetResponseStream()).ReadToEnd();
                         res.Close();
@@ -664,7 +664,7 @@ namespace TalvoNix.Model.Client.Plugin
                             Quantity newTakeoffQuantity = new Quantity(ci, Convert.ToDouble(miniCI[2], System.Globalization.CultureInfo.InvariantCulture));
 
                             // We actually need to use ProcessDataColumnEvent or things like dependencies will not work correctly
-                            CostItemFactory.GetFactory().ProcessDataColumnEvent(ci, "TakeOffQuantity", newTakeoffQuantity, InputSource.User, out bool b);
+                            CostItemFactory.GetFactory().ProcessDataColumnEvent(ci, "TakeOffQuantity", newTakeoffQuantity, InputSource.User, out _);
                         }
                         else
                         {
@@ -689,7 +689,7 @@ namespace TalvoNix.Model.Client.Plugin
                 try
                 {
                     string resStr;
-                    using (var res = (HttpWebResponse)PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
+                    using (var res = PrepareAndSendWebRequest(hostStr, sessionIdStr, msg).GetResponse())
                     {
                         resStr = new StreamReader(res.GetResponseStream()).ReadToEnd();
                         res.Close();
